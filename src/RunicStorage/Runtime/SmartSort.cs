@@ -208,6 +208,68 @@ internal static class SmartSortTransaction
     internal System.Func<bool>? Persisted;
   }
 
+  /// <summary>Copies of a chest's items that remember the chest's grid, so a plan can lay them out in it.</summary>
+  internal sealed class ItemCopies : System.Collections.Generic.List<ItemDrop.ItemData> { internal int Width, Height; }
+
+  /// <summary>
+  /// A detached copy of the same size holding clones in the same order and cells, so it saves to the same payload as the
+  /// chest and later edits to either never reach the other.
+  /// </summary>
+  internal static Inventory CopyContents(Inventory source, string name)
+  {
+    Inventory copy = new Inventory(name, null, source.GetWidth(), source.GetHeight());
+    copy.GetAllItems().AddRange(source.GetAllItems().Select(i => i.Clone()));
+    return copy;
+  }
+
+  internal static ItemCopies CopyItems(Inventory inventory)
+  {
+    ItemCopies copies = new ItemCopies { Width = inventory.GetWidth(), Height = inventory.GetHeight() };
+    copies.AddRange(inventory.GetAllItems().Select(i => i.Clone()));
+    return copies;
+  }
+
+  /// <summary>
+  /// Plans one chest on its own. planned[0] is the chest: the stacks its score keeps, ordered by category, resource and
+  /// size and laid out row by row; planned[1] (32x32) holds the stacks it refuses, which would have to go elsewhere.
+  /// Stacks are never merged or split, so a chest that keeps everything keeps its stack count. The plan is finished and
+  /// completed called before this returns, since the preview only waits for the callback. budget caps the stacks planned.
+  /// </summary>
+  internal static void PlanOrganize(ItemCopies items, int budget, System.Func<ItemDrop.ItemData, int> score,
+    System.Func<ItemDrop.ItemData, string> category, System.Action<System.Collections.Generic.List<Inventory>> completed)
+  {
+    if (items.Count > budget) throw new System.InvalidOperationException("Too many stacks to plan; nothing changed.");
+    var planned = new System.Collections.Generic.List<Inventory> {
+      new Inventory("SmartSort", null, items.Width, items.Height), new Inventory("SmartSort", null, 32, 32) };
+    foreach (ItemDrop.ItemData item in items.OrderBy(category, System.StringComparer.Ordinal)
+      .ThenBy(ValheimContainerIdentity.ResourceId, System.StringComparer.Ordinal).ThenByDescending(i => i.m_stack))
+    {
+      Inventory target = planned[score(item) == int.MaxValue ? 1 : 0];
+      int index = target.GetAllItems().Count;
+      item.m_gridPos = new Vector2i(index % target.GetWidth(), index / target.GetWidth());
+      target.GetAllItems().Add(item);
+    }
+    completed(planned);
+  }
+
+  /// <summary>
+  /// Returns why a plan is unsafe, or null. Every stack must reappear with its count and metadata, and a pinned stack
+  /// (asked only below protectedPrefix) must stay in the chest itself, planned[0].
+  /// </summary>
+  internal static string RejectIfPlanLosesVisibleItems(ItemCopies original, System.Collections.Generic.List<Inventory> planned,
+    int protectedPrefix, System.Func<ItemDrop.ItemData, int, bool> pinned)
+  {
+    var kept = planned[0].GetAllItems().Select(RunicAutomation.Operations.NativeInventoryCodec.ItemIdentity).ToList();
+    for (int i = 0; i < original.Count; i++)
+      if (i < protectedPrefix && pinned(original[i], i) && !kept.Remove(RunicAutomation.Operations.NativeInventoryCodec.ItemIdentity(original[i])))
+        return "SmartSort would move an equipped, quest or locked item out of its chest; nothing changed.";
+    Inventory before = new Inventory("original", null, 32, 32);
+    before.GetAllItems().AddRange(original);
+    try { SmartSortPlanner.VerifyConservation(new[] { before }, planned); }
+    catch (System.InvalidOperationException error) { return error.Message; }
+    return null;
+  }
+
   internal static void Apply(System.Collections.Generic.IReadOnlyList<Endpoint> endpoints)
   {
     if (MutationGate.Current == null)

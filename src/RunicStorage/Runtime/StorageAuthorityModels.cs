@@ -7,7 +7,7 @@ namespace RunicStorage.Runtime;
 
 static class StorageOperationClient
 {
-    internal static bool Submit(StorageAuthorityRequest request, Tuple<ItemDrop.ItemData, int>[] take, Action<bool, string> finished = null)
+    internal static bool Submit(StorageAuthorityRequest request, Tuple<ItemDrop.ItemData, int>[] take = null, Action<bool, string> finished = null)
     {
         var player = Player.m_localPlayer; if (player == null) return false;
         if (RunicAutomation.Operations.CharacterOperationEscrow.Busy) { player.Message(MessageHud.MessageType.Center, RunicAutomation.Operations.CharacterOperationEscrow.Status); return false; }
