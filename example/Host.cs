@@ -96,7 +96,8 @@ public sealed class Host : IDisposable
         _drawn = drawn;
     }
 
-    static void Step(int frames, float seconds) { for (int i = 0; i < frames; i++) EngineLoop.Step(seconds); }
+    /// <summary>Each frame's changes are reported, so text shown for a frame or two is seen too.</summary>
+    void Step(int frames, float seconds) { for (int i = 0; i < frames; i++) { EngineLoop.Step(seconds); Report(); } }
 
     string Command(string line)
     {

@@ -71,10 +71,12 @@ internal static class CharacterOperationEscrow
             {
                 Inventory delivery = NativeInventoryCodec.Load(result);
                 if (Processors.TryGetValue(kind, out var processor)) processor(player, request, delivery);
-                // What the server sent back goes to the cell of an offered stack of the same item,
-                // so a stack it did not move stays where it was.
+                // What the server sent back goes to the cell of an offered stack of the same item, so
+                // a stack it did not move stays where it was; a single offered stack's cell takes
+                // whatever was swapped for it.
                 back = delivery.GetAllItems().Select(item => Tuple.Create(item, taken.FirstOrDefault(t =>
-                    NativeInventoryCodec.StackIdentity(t.Item1) == NativeInventoryCodec.StackIdentity(item))?.Item2 ?? new Vector2i(-1, -1))).ToList();
+                    NativeInventoryCodec.StackIdentity(t.Item1) == NativeInventoryCodec.StackIdentity(item))?.Item2 ??
+                    (taken.Count == 1 ? taken[0].Item2 : new Vector2i(-1, -1)))).ToList();
             }
             // Returned stacks go back to their cells when free; otherwise they merge where they fit.
             foreach (var (item, cell) in back)

@@ -31,7 +31,7 @@ internal sealed class ChestRules
         return lines.Count == 0 ? "" : "v1\n" + string.Join("\n", lines);
     }
 
-    /// <summary>Empty text is a chest without rules. Any other text must be exactly what Encode writes, else false.</summary>
+    /// <summary>Empty text is a chest without rules. Other text must be "v1" then key=value lines of known keys, else false.</summary>
     internal static bool TryDecode(string text, out ChestRules rules)
     {
         rules = new ChestRules();
