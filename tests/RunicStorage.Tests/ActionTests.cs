@@ -104,10 +104,14 @@ public sealed class ActionTests : World
     {
         Run(Items + "put A 0 0 Wood 10\nput player 0 0 Wood 3\nput player 1 1 Wood 30\nput player 3 1 Wood 30\nput player 4 2 Stone 5\nput player 0 2 Stone 7\nput player 5 2 Wood 4 locked");
         const string after = ": Wood x3@0,0; Wood x50@1,1; Wood x10@3,1; Stone x12@0,2; Wood x4@5,2 (locked)";
-        Assert.Contains("Consolidate merged 1 stacks.", Run("press LeftAlt+C"));
+        // Both stacks that gave items count, the emptied Stone and the Wood that kept 10.
+        Assert.Contains("Consolidate merged 2 stacks.", Run("press LeftAlt+C"));
         Assert.EndsWith(after, Show("player"));
         Assert.EndsWith(": Wood x10@0,0", Show("A"));
         Assert.Contains("no partial stacks to merge", Run("press LeftAlt+C"));
+        // A merge that empties no stack is still a merge.
+        Assert.Contains("Consolidate merged 1 stacks.", Run("put player 2 3 Stone 45\npress LeftAlt+C"));
+        Assert.EndsWith("Stone x50@0,2; Wood x4@5,2 (locked); Stone x7@2,3", Show("player"));
         Assert.Contains("Close the inventory first.", Run("press Tab\npress LeftAlt+C"));
     }
 

@@ -35,8 +35,10 @@ internal sealed class StorageActions
                 Local(player, () =>
                 {
                     var cells = ProtectedCells(player, inventory);
+                    var before = inventory.GetAllItems().Select(i => (Item: i, Stack: i.m_stack)).ToList();
                     Merge(inventory.GetAllItems().Where(i => !cells[Cell(inventory, i)]).OrderBy(i => Cell(inventory, i)).ToList());
-                    int merged = inventory.GetAllItems().RemoveAll(i => i.m_stack <= 0);
+                    int merged = before.Count(s => s.Item.m_stack < s.Stack);
+                    inventory.GetAllItems().RemoveAll(i => i.m_stack <= 0);
                     return merged == 0 ? "Consolidate: no partial stacks to merge." : $"Consolidate merged {merged} stacks.";
                 });
                 break;
