@@ -20,12 +20,17 @@ internal static class ContainerAuthority
     internal static bool Allowed(Container chest, string context, Player principal, long sender) =>
         Policies.Values.All(access => access(chest, context, principal, sender));
 
-    /// <summary>A chest is enrolled only while every policy says this peer holds its live inventory.</summary>
+    /// <summary>
+    /// A chest is enrolled only while every policy says this peer holds its live inventory.
+    /// </summary>
     internal static bool Owned(Container chest) => Owners.Values.All(owned => owned(chest));
 
     internal static ZNetView View(Container chest) => chest == null ? null : chest.gameObject.GetComponent<ZNetView>() is { } view && view != null ? view : null;
 
-    /// <summary>The native rules a player must pass in person: alive, near, allowed by the chest and by any ward.</summary>
+    /// <summary>
+    /// The native rules a player must pass in person: alive, near, allowed by the chest and by any
+    /// ward.
+    /// </summary>
     internal static bool PlayerAccess(Container chest, string context, Player principal, long sender,
         float rangeMeters, bool flash) =>
         chest != null && principal != null && !principal.IsDead() &&

@@ -36,7 +36,9 @@ internal static class InventoryOperationNetwork
         }
     }
 
-    /// <summary>False means not sent: no network, no id, or the id is already waiting.</summary>
+    /// <summary>
+    /// False means not sent: no network, no id, or the id is already waiting.
+    /// </summary>
     internal static bool Send(string worldUid, string requestId, string kind, byte[] payload,
         Action<int, string, byte[]> completed)
     {
@@ -49,7 +51,9 @@ internal static class InventoryOperationNetwork
         return true;
     }
 
-    /// <summary>Forgets the callback, so a late answer is dropped.</summary>
+    /// <summary>
+    /// Forgets the callback, so a late answer is dropped.
+    /// </summary>
     internal static void CancelQuery(string requestId) { if (requestId != null) Pending.Remove(requestId); }
 
     private static void Result(long sender, ZPackage package)

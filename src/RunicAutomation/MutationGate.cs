@@ -38,7 +38,9 @@ internal sealed class MutationLease : IDisposable
     public void Dispose() => MutationGate.Release(this);
 }
 
-/// <summary>A failed mutation whose rollback could not be proven; the inventories need inspection.</summary>
+/// <summary>
+/// A failed mutation whose rollback could not be proven; the inventories need inspection.
+/// </summary>
 internal sealed class MutationIndeterminateException : Exception
 {
     internal MutationIndeterminateException(string message, Exception inner) : base(message, inner) { }

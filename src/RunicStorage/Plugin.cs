@@ -57,7 +57,8 @@ internal sealed class Plugin : BaseUnityPlugin
     {
         _trash.Tick();
         SmartSortDiagnostics.Tick();
-        // The open search panel owns the keyboard, so storage keys are read only while it is closed.
+        // The open search panel owns the keyboard, so storage keys are read only while it is
+        // closed.
         if (StorageSearchPanel.Open) StorageSearchPanel.Update(); else RouteInput();
         // Labels written by the server reach every loaded chest within a second.
         if (Time.unscaledTime >= _nextLabels)

@@ -1,7 +1,8 @@
 namespace Runic.Localization;
 
 /// <summary>
-/// Looks up the project's own texts by key. No table is loaded here, so a missing entry shows the key.
+/// Looks up the project's own texts by key. No table is loaded here, so a missing entry shows the
+/// key.
 /// </summary>
 internal static class RunicText
 {

@@ -21,11 +21,16 @@ internal static class CharacterOperationEscrow
     internal static bool Busy => held != null;
     internal static string Status => Busy ? "Storage is still completing your last action." : "";
 
-    /// <summary>A processor places a committed result first; it receives the request bytes that encode produced.</summary>
+    /// <summary>
+    /// A processor places a committed result first; it receives the request bytes that encode
+    /// produced.
+    /// </summary>
     internal static void RegisterDeliveryProcessor(string kind, Func<Player, byte[], Inventory, bool> processor) =>
         Processors[kind] = processor;
 
-    /// <summary>False means nothing was taken and nothing sent.</summary>
+    /// <summary>
+    /// False means nothing was taken and nothing sent.
+    /// </summary>
     internal static bool Begin(string kind, Func<byte[], byte[]> encode, Tuple<ItemDrop.ItemData, int>[] take,
         Action<bool, string> finished)
     {
@@ -71,14 +76,15 @@ internal static class CharacterOperationEscrow
             {
                 Inventory delivery = NativeInventoryCodec.Load(result);
                 if (Processors.TryGetValue(kind, out var processor)) processor(player, request, delivery);
-                // What the server sent back goes to the cell of an offered stack of the same item, so
-                // a stack it did not move stays where it was; a single offered stack's cell takes
-                // whatever was swapped for it.
+                // What the server sent back goes to the cell of an offered stack of the same item,
+                // so a stack it did not move stays where it was; a single offered stack's cell
+                // takes whatever was swapped for it.
                 back = delivery.GetAllItems().Select(item => Tuple.Create(item, taken.FirstOrDefault(t =>
                     NativeInventoryCodec.StackIdentity(t.Item1) == NativeInventoryCodec.StackIdentity(item))?.Item2 ??
                     (taken.Count == 1 ? taken[0].Item2 : new Vector2i(-1, -1)))).ToList();
             }
-            // Returned stacks go back to their cells when free; otherwise they merge where they fit.
+            // Returned stacks go back to their cells when free; otherwise they merge where they
+            // fit.
             foreach (var (item, cell) in back)
                 if (cell.x >= 0 && cell.x < carried.GetWidth() && cell.y < carried.GetHeight() && carried.GetItemAt(cell.x, cell.y) == null)
                 {

@@ -14,7 +14,9 @@ internal static class ManagedChestLedger
         RulesKey = "RunicStorage.ChestRules.v1", AutoRulesKey = "SmartSort.AutoRules.v1";
     private static readonly Dictionary<string, ZDOID> Endpoints = new();
 
-    /// <summary>The decoded endpoint body: grid size, native item payload and both rule texts.</summary>
+    /// <summary>
+    /// The decoded endpoint body: grid size, native item payload and both rule texts.
+    /// </summary>
     internal sealed class Image
     {
         internal int Width, Height;
@@ -30,7 +32,9 @@ internal static class ManagedChestLedger
             return image;
         }
 
-        /// <summary>The endpoint bytes: version 1, then the body. Equal images give equal bytes.</summary>
+        /// <summary>
+        /// The endpoint bytes: version 1, then the body. Equal images give equal bytes.
+        /// </summary>
         internal byte[] Encode()
         {
             ZPackage body = new(), envelope = new();
@@ -40,7 +44,9 @@ internal static class ManagedChestLedger
         }
     }
 
-    /// <summary>Null (no view) is never managed, so the native path keeps it.</summary>
+    /// <summary>
+    /// Null (no view) is never managed, so the native path keeps it.
+    /// </summary>
     internal static bool Managed(ZDO zdo) => zdo != null && zdo.GetInt(WidthKey) > 0;
 
     internal static string Endpoint(ZDOID id)
@@ -78,7 +84,10 @@ internal static class ManagedChestLedger
         zdo.Set(WidthKey, width);
     }
 
-    /// <summary>Deterministic, so a preview and its later commit produce the same bytes; omitted auto rules are kept.</summary>
+    /// <summary>
+    /// Deterministic, so a preview and its later commit produce the same bytes; omitted auto rules
+    /// are kept.
+    /// </summary>
     internal static byte[] Next(byte[] before, Inventory items, string rules, string autoRules = null)
     {
         Image image = Image.Decode(FileOperationEndpoints.Inventory(before));
@@ -103,7 +112,9 @@ internal static class ManagedChestLedger
     }
 }
 
-/// <summary>The host's endpoints: each is one managed chest, read and swapped through the ledger.</summary>
+/// <summary>
+/// The host's endpoints: each is one managed chest, read and swapped through the ledger.
+/// </summary>
 internal sealed class FileOperationEndpoints : IOperationEndpoints
 {
     public byte[] Read(string endpoint) => ManagedChestLedger.Read(ManagedChestLedger.Zdo(endpoint));
@@ -116,7 +127,9 @@ internal sealed class FileOperationEndpoints : IOperationEndpoints
         return true;
     }
 
-    /// <summary>The body of an endpoint's bytes, for Image.Decode.</summary>
+    /// <summary>
+    /// The body of an endpoint's bytes, for Image.Decode.
+    /// </summary>
     internal static byte[] Inventory(byte[] endpointBytes)
     {
         ZPackage package = new(endpointBytes);
@@ -127,7 +140,9 @@ internal sealed class FileOperationEndpoints : IOperationEndpoints
     }
 }
 
-/// <summary>Byte equality used to skip unchanged writes and to compare swap values.</summary>
+/// <summary>
+/// Byte equality used to skip unchanged writes and to compare swap values.
+/// </summary>
 internal static class OwnerOperationQueue
 {
     internal static bool Same(byte[] a, byte[] b) => a == b || a != null && b != null && a.AsSpan().SequenceEqual(b);

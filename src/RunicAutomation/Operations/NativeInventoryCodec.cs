@@ -19,7 +19,9 @@ internal static class NativeInventoryCodec
         return package.GetArray();
     }
 
-    /// <summary>Without dimensions the largest grid is used, as for escrow.</summary>
+    /// <summary>
+    /// Without dimensions the largest grid is used, as for escrow.
+    /// </summary>
     internal static Inventory Load(byte[] bytes) => Load(bytes, 32, 32);
 
     internal static Inventory Load(byte[] bytes, int width, int height)
@@ -33,7 +35,9 @@ internal static class NativeInventoryCodec
 
     internal static bool ValidDimensions(int width, int height) => width is >= 1 and <= 32 && height is >= 1 and <= 32;
 
-    /// <summary>Every stack in its own cell inside the grid, with a count from 1 to its maximum.</summary>
+    /// <summary>
+    /// Every stack in its own cell inside the grid, with a count from 1 to its maximum.
+    /// </summary>
     internal static void Validate(Inventory inventory)
     {
         var items = inventory.GetAllItems();
@@ -43,7 +47,10 @@ internal static class NativeInventoryCodec
             throw new InvalidDataException("inventory-invalid");
     }
 
-    /// <summary>Everything that decides whether two stacks may merge; long forms are hashed so identities stay short.</summary>
+    /// <summary>
+    /// Everything that decides whether two stacks may merge; long forms are hashed so identities
+    /// stay short.
+    /// </summary>
     internal static string StackIdentity(ItemDrop.ItemData item)
     {
         string text = string.Join("|", item.m_dropPrefab != null ? item.m_dropPrefab.name : item.m_shared?.m_name,
@@ -53,11 +60,15 @@ internal static class NativeInventoryCodec
         return text.Length <= 96 ? text : "#" + OperationRequest.Hash(text);
     }
 
-    /// <summary>A stack's identity including its count (never its cell); at most 108 characters.</summary>
+    /// <summary>
+    /// A stack's identity including its count (never its cell); at most 108 characters.
+    /// </summary>
     internal static string ItemIdentity(ItemDrop.ItemData item) =>
         item.m_stack.ToString(CultureInfo.InvariantCulture) + "*" + StackIdentity(item);
 
-    /// <summary>How much of the item the target can still take: room on same stacks plus empty cells.</summary>
+    /// <summary>
+    /// How much of the item the target can still take: room on same stacks plus empty cells.
+    /// </summary>
     internal static int CapacityFor(Inventory target, ItemDrop.ItemData item)
     {
         string identity = StackIdentity(item);
@@ -67,7 +78,9 @@ internal static class NativeInventoryCodec
         return (int)Math.Min(int.MaxValue, room);
     }
 
-    /// <summary>Moves amount of the stack at slot when it still has the named identity and all of it fits.</summary>
+    /// <summary>
+    /// Moves amount of the stack at slot when it still has the named identity and all of it fits.
+    /// </summary>
     internal static bool Transfer(Inventory from, Inventory to, Vector2i slot, string itemIdentity, int amount)
     {
         ItemDrop.ItemData source = from.GetItemAt(slot.x, slot.y);
@@ -78,7 +91,9 @@ internal static class NativeInventoryCodec
         return true;
     }
 
-    /// <summary>Adds a copy of the whole stack, or nothing.</summary>
+    /// <summary>
+    /// Adds a copy of the whole stack, or nothing.
+    /// </summary>
     internal static bool AddExact(Inventory inventory, ItemDrop.ItemData item)
     {
         if (item.m_stack < 1 || CapacityFor(inventory, item) < item.m_stack) return false;
@@ -120,7 +135,10 @@ internal static class NativeInventoryCodec
 
     private static int Max(ItemDrop.ItemData item) => Math.Max(1, item.m_shared.m_maxStackSize);
 
-    /// <summary>Merges into matching stacks first, then fills empty cells row by row; capacity is checked by the caller.</summary>
+    /// <summary>
+    /// Merges into matching stacks first, then fills empty cells row by row; capacity is checked by
+    /// the caller.
+    /// </summary>
     private static void Put(Inventory to, ItemDrop.ItemData item, int amount)
     {
         string identity = StackIdentity(item);
@@ -157,13 +175,17 @@ internal static class InventoryMetadataComparison
     }
 }
 
-/// <summary>Replaces a loaded chest's live inventory in place from a snapshot, as the native Load would.</summary>
+/// <summary>
+/// Replaces a loaded chest's live inventory in place from a snapshot, as the native Load would.
+/// </summary>
 internal static class NativeChestInterop
 {
     private static readonly FieldInfo LastRevision =
         typeof(Container).GetField("m_lastRevision", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
 
-    /// <summary>The snapshot is checked against the size first, so a bad one leaves the chest untouched.</summary>
+    /// <summary>
+    /// The snapshot is checked against the size first, so a bad one leaves the chest untouched.
+    /// </summary>
     internal static void ApplySnapshot(Container chest, byte[] snapshot, int width, int height)
     {
         NativeInventoryCodec.Load(snapshot, width, height);
@@ -173,7 +195,10 @@ internal static class NativeChestInterop
     }
 }
 
-/// <summary>Bounded reads for request packets, so a peer cannot make the server take oversized fields or trailing data.</summary>
+/// <summary>
+/// Bounded reads for request packets, so a peer cannot make the server take oversized fields or
+/// trailing data.
+/// </summary>
 internal static class OperationPacket
 {
     internal static byte[] Bytes(ZPackage package, int maxLength)

@@ -5,7 +5,9 @@ using UnityEngine;
 
 namespace RunicAutomation.Operations;
 
-/// <summary>A supported inventory object as the network knows it.</summary>
+/// <summary>
+/// A supported inventory object as the network knows it.
+/// </summary>
 internal sealed class InventoryDescriptor
 {
     internal ZDOID Id;
@@ -19,11 +21,15 @@ internal sealed class InventoryDescriptor
 /// </summary>
 internal static class NetworkInventoryAccess
 {
-    /// <summary>Every object in range, not only chests.</summary>
+    /// <summary>
+    /// Every object in range, not only chests.
+    /// </summary>
     internal static IEnumerable<ZDO> Nearby(Vector3 center, float radius) =>
         ZDOMan.instance?.GetObjectsNear(center, radius) ?? Enumerable.Empty<ZDO>();
 
-    /// <summary>The local player comes first, as on a host every player object is owned by this peer.</summary>
+    /// <summary>
+    /// The local player comes first, as on a host every player object is owned by this peer.
+    /// </summary>
     internal static bool TryPosition(string actor, out Player player, out Vector3 position)
     {
         player = Player.GetAllPlayers().OrderBy(p => p != Player.m_localPlayer).FirstOrDefault(p => p != null && p.gameObject.GetComponent<ZNetView>() is { } view &&
@@ -32,7 +38,9 @@ internal static class NetworkInventoryAccess
         return player != null;
     }
 
-    /// <summary>The loaded chest of exact type Container behind a ZDO, else null.</summary>
+    /// <summary>
+    /// The loaded chest of exact type Container behind a ZDO, else null.
+    /// </summary>
     internal static Container Chest(ZDO zdo)
     {
         ZNetView view = zdo == null || ZNetScene.instance == null ? null : ZNetScene.instance.FindInstance(zdo);
@@ -45,7 +53,10 @@ internal static class NetworkInventoryAccess
             Height = chest.GetInventory().GetHeight(), Prefab = Utils.GetPrefabName(chest.gameObject) }
         : null;
 
-    /// <summary>The reason names the first failed check; the policies see context "view" for viewers, else "operation".</summary>
+    /// <summary>
+    /// The reason names the first failed check; the policies see context "view" for viewers, else
+    /// "operation".
+    /// </summary>
     internal static bool CanAccess(string actor, ZDO target, float range, bool viewer, bool flash, out string reason)
     {
         Container chest = Chest(target);

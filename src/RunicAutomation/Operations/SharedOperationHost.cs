@@ -19,7 +19,9 @@ internal static class SharedOperationHost
         Func<string, byte[], Func<string, byte[]>, Tuple<Tuple<string, byte[], byte[]>[], byte[]>> plan) =>
         Handlers[kind] = new RegisteredOperationHandler(authorize, plan, false);
 
-    /// <summary>Queries may only read: a query plan that returns writes is denied.</summary>
+    /// <summary>
+    /// Queries may only read: a query plan that returns writes is denied.
+    /// </summary>
     internal static void RegisterQuery(string kind, Func<string, byte[], string> authorize,
         Func<string, byte[], Func<string, byte[]>, Tuple<Tuple<string, byte[], byte[]>[], byte[]>> plan) =>
         Handlers[kind] = new RegisteredOperationHandler(authorize, plan, true);
@@ -96,7 +98,9 @@ internal static class SharedOperationHost
     }
 }
 
-/// <summary>Adapts the mod's authorize/plan delegates to the handler interfaces the host runs.</summary>
+/// <summary>
+/// Adapts the mod's authorize/plan delegates to the handler interfaces the host runs.
+/// </summary>
 internal sealed class RegisteredOperationHandler(Func<string, byte[], string> authorize,
     Func<string, byte[], Func<string, byte[]>, Tuple<Tuple<string, byte[], byte[]>[], byte[]>> plan, bool readOnly)
     : IOwnerOperationHandler, IReadOnlyOperationHandler

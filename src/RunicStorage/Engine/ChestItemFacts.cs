@@ -1,8 +1,8 @@
 namespace RunicStorage.Engine;
 
 /// <summary>
-/// What rules and categories know about an item: its resource id (prefab name) and item type. Both come from the item
-/// alone, so the server can build them without a local player.
+/// What rules and categories know about an item: its resource id (prefab name) and item type. Both
+/// come from the item alone, so the server can build them without a local player.
 /// </summary>
 internal class ChestItemFacts
 {
@@ -11,7 +11,7 @@ internal class ChestItemFacts
 }
 
 /// <summary>
-/// The facts of a stack taken from an inventory. It derives from ChestItemFacts so that method groups taking
-/// ChestItemFacts (SmartSortCategories.For) convert to delegates over it.
+/// The facts of a stack taken from an inventory. It derives from ChestItemFacts so that method
+/// groups taking ChestItemFacts (SmartSortCategories.For) convert to delegates over it.
 /// </summary>
 internal sealed class InventoryItemFacts : ChestItemFacts { }

@@ -6,8 +6,9 @@ using ItemType = ItemDrop.ItemData.ItemType;
 namespace RunicStorage.Engine;
 
 /// <summary>
-/// One category's rule: the item types it accepts (none listed = any) and, when words are listed, a word the prefab name
-/// must contain. Names are matched case-sensitively because prefab names are PascalCase ("Ore" must not match "Core").
+/// One category's rule: the item types it accepts (none listed = any) and, when words are listed, a
+/// word the prefab name must contain. Names are matched case-sensitively because prefab names are
+/// PascalCase ("Ore" must not match "Core").
 /// </summary>
 internal sealed class ChestRuleGroup
 {
@@ -23,8 +24,8 @@ internal sealed class ChestRuleGroup
 }
 
 /// <summary>
-/// The rule group of each category id in SmartSortCategories.Order. Groups may overlap; the order there decides, so the
-/// keyword groups come first and the type-only groups catch the rest.
+/// The rule group of each category id in SmartSortCategories.Order. Groups may overlap; the order
+/// there decides, so the keyword groups come first and the type-only groups catch the rest.
 /// </summary>
 internal static class ChestRuleGroups
 {
@@ -51,7 +52,9 @@ internal static class ChestRuleGroups
         ["other:ingredients"] = new("Ingredients", Material, "Honey", "Egg", "Flour", "Dough", "Sap", "Resin", "Coal", "Ooze", "Guck"),
     };
 
-    /// <summary>Throws for an id outside SmartSortCategories.Order; callers only pass those.</summary>
+    /// <summary>
+    /// Throws for an id outside SmartSortCategories.Order; callers only pass those.
+    /// </summary>
     internal static ChestRuleGroup Find(string categoryId) => Groups[categoryId];
 
     internal static string Display(string categoryId) => Groups.TryGetValue(categoryId, out ChestRuleGroup group) ? group.Display : categoryId;

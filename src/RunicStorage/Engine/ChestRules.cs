@@ -5,21 +5,27 @@ using System.Linq;
 namespace RunicStorage.Engine;
 
 /// <summary>
-/// A chest's routing settings. The encoded text is stored on the chest and is also the server's optimistic check, so
-/// equal rules always encode to equal text (sets are sorted) and a chest without settings encodes to "".
+/// A chest's routing settings. The encoded text is stored on the chest and is also the server's
+/// optimistic check, so equal rules always encode to equal text (sets are sorted) and a chest
+/// without settings encodes to "".
 /// </summary>
 internal sealed class ChestRules
 {
-    /// <summary>Listed resource ids (prefab names), listed category ids, and resource or category ids the chest refuses.</summary>
+    /// <summary>
+    /// Listed resource ids (prefab names), listed category ids, and resource or category ids the
+    /// chest refuses.
+    /// </summary>
     internal readonly SortedSet<string> Items = new(StringComparer.Ordinal), Categories = new(StringComparer.Ordinal), Excluded = new(StringComparer.Ordinal);
-    /// <summary>Kept as a setting only: items carry no biome, so it does not change routing.</summary>
+    /// <summary>
+    /// Kept as a setting only: items carry no biome, so it does not change routing.
+    /// </summary>
     internal string OnlyBiome = "";
     internal string Label = "";
     internal bool Remember, Preferred, ShowLabel;
 
     /// <summary>
-    /// "v1" then one key=value line per non-default setting; values are URI-escaped and lists comma-separated, so
-    /// labels and ids may hold any character.
+    /// "v1" then one key=value line per non-default setting; values are URI-escaped and lists
+    /// comma-separated, so labels and ids may hold any character.
     /// </summary>
     internal string Encode()
     {
@@ -31,7 +37,10 @@ internal sealed class ChestRules
         return lines.Count == 0 ? "" : "v1\n" + string.Join("\n", lines);
     }
 
-    /// <summary>Empty text is a chest without rules. Other text must be "v1" then key=value lines of known keys, else false.</summary>
+    /// <summary>
+    /// Empty text is a chest without rules. Other text must be "v1" then key=value lines of known
+    /// keys, else false.
+    /// </summary>
     internal static bool TryDecode(string text, out ChestRules rules)
     {
         rules = new ChestRules();
@@ -68,8 +77,8 @@ internal sealed class ChestRules
     private static IEnumerable<string> Split(string value) => value.Split(',').Where(id => id.Length != 0).Select(Uri.UnescapeDataString);
 
     /// <summary>
-    /// Only a remembering chest learns: each resource it holds becomes a listed item, so it keeps attracting that
-    /// resource after it runs out.
+    /// Only a remembering chest learns: each resource it holds becomes a listed item, so it keeps
+    /// attracting that resource after it runs out.
     /// </summary>
     internal void Learn(IEnumerable<string> resourceIds)
     {
@@ -77,9 +86,10 @@ internal sealed class ChestRules
     }
 
     /// <summary>
-    /// Lowest first; int.MaxValue refuses. Excluded items are refused; listed resources rank first, then listed
-    /// categories, then a resource the chest already holds; anything else is refused, so a chest without rules only takes
-    /// what it already holds. A Preferred chest wins within each tier.
+    /// Lowest first; int.MaxValue refuses. Excluded items are refused; listed resources rank first,
+    /// then listed categories, then a resource the chest already holds; anything else is refused,
+    /// so a chest without rules only takes what it already holds. A Preferred chest wins within
+    /// each tier.
     /// </summary>
     internal int RoutingScore(ChestItemFacts facts, bool chestAlreadyHoldsResource)
     {
@@ -89,6 +99,8 @@ internal sealed class ChestRules
         return tier < 0 ? int.MaxValue : tier * 2 + (Preferred ? 0 : 1);
     }
 
-    /// <summary>An item may leave the chest unless the chest's rules ask for it by resource or category.</summary>
+    /// <summary>
+    /// An item may leave the chest unless the chest's rules ask for it by resource or category.
+    /// </summary>
     internal bool IsSource(ChestItemFacts facts) => RoutingScore(facts, false) == int.MaxValue;
 }

@@ -5,12 +5,14 @@ namespace RunicStorage.Engine;
 
 internal static class HoverLabelPolicy
 {
-    /// <summary>Labels show on a chest and as one preview line, so they are kept to one short line.</summary>
+    /// <summary>
+    /// Labels show on a chest and as one preview line, so they are kept to one short line.
+    /// </summary>
     private const int MaxLength = 64;
 
     /// <summary>
-    /// Control characters (line breaks included) become spaces, runs of spaces collapse, and the result is trimmed and
-    /// cut to MaxLength; fallback is used when nothing is left.
+    /// Control characters (line breaks included) become spaces, runs of spaces collapse, and the
+    /// result is trimmed and cut to MaxLength; fallback is used when nothing is left.
     /// </summary>
     internal static string NormalizeDisplayLabel(string raw, string fallback)
     {

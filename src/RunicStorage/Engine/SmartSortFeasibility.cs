@@ -7,9 +7,9 @@ namespace RunicStorage.Engine;
 internal static class SmartSortFeasibility
 {
     /// <summary>
-    /// Without the authority each chest is planned on its own, so the only items it can end up with are its own. One
-    /// that its rules refuse has nowhere to go, so the preview stops and names it instead of planning a move that Apply
-    /// would refuse.
+    /// Without the authority each chest is planned on its own, so the only items it can end up with
+    /// are its own. One that its rules refuse has nowhere to go, so the preview stops and names it
+    /// instead of planning a move that Apply would refuse.
     /// </summary>
     internal static string RejectIfDestinationCannotAccommodatePossibleItems(ChestRules policy, List<InventoryItemFacts> items,
         Func<ChestItemFacts, string> categoryOf)

@@ -13,8 +13,9 @@ namespace RunicStorage.Engine
         /// </summary>
         internal StorageProtectionState StateAt(int index) { return _states != null && index >= 0 && index < _states.Length ? _states[index] : StorageProtectionState.NotApplicable; }
         /// <summary>
-        /// Column protection: the chest's durable state, decoded by codec into one state per column. An absent state means
-        /// the chest has none, which answers false with a default snapshot (NotApplicable everywhere).
+        /// Column protection: the chest's durable state, decoded by codec into one state per
+        /// column. An absent state means the chest has none, which answers false with a default
+        /// snapshot (NotApplicable everywhere).
         /// </summary>
         internal static bool ParseVisibleIndices(System.Func<string, StorageProtectionState[]> codec, int width, string state, out StorageProtectionSnapshot snapshot)
         {

@@ -6,8 +6,9 @@ using UnityEngine;
 namespace RunicStorage.Runtime;
 
 /// <summary>
-/// Shows a chest's rules label on the chest while its rules say ShowLabel. It follows the rules text on the ZDO, so
-/// labels written by SmartSort, the authority or another client all appear; the text is rebuilt only when that changes.
+/// Shows a chest's rules label on the chest while its rules say ShowLabel. It follows the rules
+/// text on the ZDO, so labels written by SmartSort, the authority or another client all appear; the
+/// text is rebuilt only when that changes.
 /// </summary>
 internal sealed class ChestExteriorLabel : MonoBehaviour
 {
@@ -15,7 +16,9 @@ internal sealed class ChestExteriorLabel : MonoBehaviour
     private string _raw;
     private TextMeshProUGUI _text;
 
-    /// <summary>The text shown on the chest now; empty while hidden or when no font is available.</summary>
+    /// <summary>
+    /// The text shown on the chest now; empty while hidden or when no font is available.
+    /// </summary>
     internal string Text => _text && _text.gameObject.activeSelf ? _text.text : "";
 
     private void Update()

@@ -208,12 +208,14 @@ internal static class SmartSortTransaction
     internal System.Func<bool>? Persisted;
   }
 
-  /// <summary>Copies of a chest's items that remember the chest's grid, so a plan can lay them out in it.</summary>
+  /// <summary>
+  /// Copies of a chest's items that remember the chest's grid, so a plan can lay them out in it.
+  /// </summary>
   internal sealed class ItemCopies : System.Collections.Generic.List<ItemDrop.ItemData> { internal int Width, Height; }
 
   /// <summary>
-  /// A detached copy of the same size holding clones in the same order and cells, so it saves to the same payload as the
-  /// chest and later edits to either never reach the other.
+  /// A detached copy of the same size holding clones in the same order and cells, so it saves to
+  /// the same payload as the chest and later edits to either never reach the other.
   /// </summary>
   internal static Inventory CopyContents(Inventory source, string name)
   {
@@ -230,10 +232,11 @@ internal static class SmartSortTransaction
   }
 
   /// <summary>
-  /// Plans one chest on its own. planned[0] is the chest: the stacks its score keeps, ordered by category, resource and
-  /// size and laid out row by row; planned[1] (32x32) holds the stacks it refuses, which would have to go elsewhere.
-  /// Stacks are never merged or split, so a chest that keeps everything keeps its stack count. The plan is finished and
-  /// completed called before this returns, since the preview only waits for the callback. budget caps the stacks planned.
+  /// Plans one chest on its own. planned[0] is the chest: the stacks its score keeps, ordered by
+  /// category, resource and size and laid out row by row; planned[1] (32x32) holds the stacks it
+  /// refuses, which would have to go elsewhere. Stacks are never merged or split, so a chest that
+  /// keeps everything keeps its stack count. The plan is finished and completed called before this
+  /// returns, since the preview only waits for the callback. budget caps the stacks planned.
   /// </summary>
   internal static void PlanOrganize(ItemCopies items, int budget, System.Func<ItemDrop.ItemData, int> score,
     System.Func<ItemDrop.ItemData, string> category, System.Action<System.Collections.Generic.List<Inventory>> completed)
@@ -253,8 +256,9 @@ internal static class SmartSortTransaction
   }
 
   /// <summary>
-  /// Returns why a plan is unsafe, or null. Every stack must reappear with its count and metadata, and a pinned stack
-  /// (asked only below protectedPrefix) must stay in the chest itself, planned[0].
+  /// Returns why a plan is unsafe, or null. Every stack must reappear with its count and metadata,
+  /// and a pinned stack (asked only below protectedPrefix) must stay in the chest itself,
+  /// planned[0].
   /// </summary>
   internal static string RejectIfPlanLosesVisibleItems(ItemCopies original, System.Collections.Generic.List<Inventory> planned,
     int protectedPrefix, System.Func<ItemDrop.ItemData, int, bool> pinned)

@@ -5,8 +5,8 @@ using System.Linq;
 namespace RunicStorage.Runtime;
 
 /// <summary>
-/// An inventory's contents as they were. Items are kept as clones and handed out as fresh clones, so later edits to
-/// live items or to a shadow never change the snapshot.
+/// An inventory's contents as they were. Items are kept as clones and handed out as fresh clones,
+/// so later edits to live items or to a shadow never change the snapshot.
 /// </summary>
 internal sealed class StorageInventorySnapshot
 {
@@ -22,12 +22,16 @@ internal sealed class StorageInventorySnapshot
         Fingerprint = ValheimContainerService.Fingerprint(live);
     }
 
-    /// <summary>SmartSort endpoints take their Before straight from an Inventory.</summary>
+    /// <summary>
+    /// SmartSort endpoints take their Before straight from an Inventory.
+    /// </summary>
     public static implicit operator StorageInventorySnapshot(Inventory live) => new StorageInventorySnapshot(live);
 
     private static List<ItemDrop.ItemData> Clones(IEnumerable<ItemDrop.ItemData> items) => items.Select(i => i.Clone()).ToList();
 
-    /// <summary>A detached inventory of the same name and size holding the items at their cells.</summary>
+    /// <summary>
+    /// A detached inventory of the same name and size holding the items at their cells.
+    /// </summary>
     internal Inventory CreateShadow()
     {
         Inventory shadow = new Inventory(_name, null, _width, _height);
@@ -35,14 +39,19 @@ internal sealed class StorageInventorySnapshot
         return shadow;
     }
 
-    /// <summary>Throws when live no longer holds exactly these stacks at these cells.</summary>
+    /// <summary>
+    /// Throws when live no longer holds exactly these stacks at these cells.
+    /// </summary>
     internal void Verify(Inventory live)
     {
         if (ValheimContainerService.Fingerprint(live) != Fingerprint)
             throw new InvalidOperationException("Inventory contents changed.");
     }
 
-    /// <summary>Replaces live's items without notifying; the caller mutes m_onChanged and raises Changed itself.</summary>
+    /// <summary>
+    /// Replaces live's items without notifying; the caller mutes m_onChanged and raises Changed
+    /// itself.
+    /// </summary>
     internal void Restore(Inventory live)
     {
         live.GetAllItems().Clear();

@@ -14,7 +14,8 @@ internal sealed class TrashSelection
     {
         internal ItemDrop.ItemData Item, Before;
         /// <summary>
-        /// True while the same item object still sits at its selected cell with the same count and data.
+        /// True while the same item object still sits at its selected cell with the same count and
+        /// data.
         /// </summary>
         internal bool Matches(Inventory inventory) =>
             inventory != null && ReferenceEquals(inventory.GetItemAt(Before.m_gridPos.x, Before.m_gridPos.y), Item) &&

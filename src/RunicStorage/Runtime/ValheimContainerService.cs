@@ -12,17 +12,21 @@ internal static class ValheimContainerService
         new Type[] { typeof(bool), typeof(bool) });
 
     /// <summary>
-    /// One line per stack (cell, count and metadata), sorted, so inventories holding the same stacks in the same cells
-    /// compare equal whatever their list order, name or size.
+    /// One line per stack (cell, count and metadata), sorted, so inventories holding the same
+    /// stacks in the same cells compare equal whatever their list order, name or size.
     /// </summary>
     internal static string Fingerprint(Inventory inventory) => string.Join("\n", inventory.GetAllItems()
         .Select(i => i.m_gridPos.x + "," + i.m_gridPos.y + ":" + NativeInventoryCodec.ItemIdentity(i)).OrderBy(s => s, StringComparer.Ordinal));
 
-    /// <summary>Same item, quality, variant and metadata; the caller limits the amount to the room left.</summary>
+    /// <summary>
+    /// Same item, quality, variant and metadata; the caller limits the amount to the room left.
+    /// </summary>
     internal static bool CanMergeExact(ItemDrop.ItemData candidate, ItemDrop.ItemData existing) =>
         NativeInventoryCodec.StackIdentity(candidate) == NativeInventoryCodec.StackIdentity(existing);
 
-    /// <summary>The game's own payload, the same bytes a chest stores under ZDOVars.s_items.</summary>
+    /// <summary>
+    /// The game's own payload, the same bytes a chest stores under ZDOVars.s_items.
+    /// </summary>
     internal static ZPackage SaveInventory(Inventory inventory)
     {
         ZPackage package = new ZPackage();
@@ -30,14 +34,17 @@ internal static class ValheimContainerService
         return package;
     }
 
-    /// <summary>The chest's own privacy check, plus its ward when it checks one; the flags go to the ward check.</summary>
+    /// <summary>
+    /// The chest's own privacy check, plus its ward when it checks one; the flags go to the ward
+    /// check.
+    /// </summary>
     internal static bool CanDiscover(Container chest, long playerId, bool flash, bool wardCheck) =>
         chest.CheckAccess(playerId) && (!chest.m_checkGuardStone || PrivateArea.CheckAccess(chest.transform.position, 0f, flash, wardCheck));
 
     /// <summary>
-    /// Puts before back into live, but only when live provably holds either the expected state or the original one and
-    /// the player still owns it under the lease; otherwise, or when the result differs from before, it throws so the
-    /// caller blocks the inventory.
+    /// Puts before back into live, but only when live provably holds either the expected state or
+    /// the original one and the player still owns it under the lease; otherwise, or when the result
+    /// differs from before, it throws so the caller blocks the inventory.
     /// </summary>
     internal static void RestoreKnown(Inventory live, StorageInventorySnapshot before, string expectedFingerprint,
         Func<bool> stillAuthorized, Player player, StorageMutationLease lease)
