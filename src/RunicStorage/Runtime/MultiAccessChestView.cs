@@ -113,8 +113,11 @@ internal static class MultiAccessChestView
         // again.
         if (rejectedSnapshotChest == chest && rejectedSnapshotRevision == zdo.DataRevision) return;
         if (zdo.GetByteArray(ZDOVars.s_items) == null) return;
+        // The managed load prefix logs a bad snapshot and reports no load instead of throwing, so
+        // that result counts as a rejection too.
         try {
-            AccessTools.Method(typeof(Container), "Load").Invoke(chest, System.Array.Empty<object>());
+            if (!(bool)AccessTools.Method(typeof(Container), "Load").Invoke(chest, System.Array.Empty<object>()))
+                throw new System.InvalidOperationException("The snapshot did not load.");
         } catch (System.Exception error) {
             rejectedSnapshotChest = chest;
             rejectedSnapshotRevision = zdo.DataRevision;
