@@ -117,9 +117,9 @@ internal sealed class InventoryTrash
         {
             if (_outlines.ContainsKey(entry.Item)) continue;
             // The third argument passes the inventory width to GetElement.
-            var rank = Element?.Invoke(_gui.m_playerGrid, new object[] { entry.Item.m_gridPos.x, entry.Item.m_gridPos.y, _inventory.GetWidth() }) as Component;
-            if (!rank) continue;
-            var rect = Rect("SmartSortTrashSelection", rank.transform, Vector2.zero, Vector2.zero);
+            var element = Element?.Invoke(_gui.m_playerGrid, new object[] { entry.Item.m_gridPos.x, entry.Item.m_gridPos.y, _inventory.GetWidth() }) as Component;
+            if (!element) continue;
+            var rect = Rect("SmartSortTrashSelection", element.transform, Vector2.zero, Vector2.zero);
             rect.anchorMin = Vector2.zero; rect.anchorMax = Vector2.one; rect.offsetMin = new Vector2(2, 2); rect.offsetMax = new Vector2(-2, -2);
             var fill = rect.gameObject.AddComponent<Image>(); fill.color = new Color(1, 0, 0, .22f); fill.raycastTarget = false;
             // Four 3-pixel bars along the bottom, top, left and right edges form the red frame.

@@ -5,7 +5,6 @@ using RunicAutomation;
 using RunicAutomation.Operations;
 using RunicStorage.Engine;
 using UnityEngine;
-using Identity = Vector2i;
 
 namespace RunicStorage.Runtime;
 
@@ -24,9 +23,9 @@ internal static class MultiAccessChestClicks
              request.Action != AuthorityStorageAction.ExchangeWithdraw) ||
             request.Target.x < 0 || request.Target.y < 0 || delivery.NrOfItems() != 1)
             return true;
-        Inventory hotbar = player.GetInventory();
-        if (request.Target.x >= hotbar.GetWidth() || request.Target.y >= hotbar.GetHeight()) return true;
-        ItemDrop.ItemData target = hotbar.GetItemAt(request.Target.x, request.Target.y);
+        Inventory inventory = player.GetInventory();
+        if (request.Target.x >= inventory.GetWidth() || request.Target.y >= inventory.GetHeight()) return true;
+        ItemDrop.ItemData target = inventory.GetItemAt(request.Target.x, request.Target.y);
         ItemDrop.ItemData item = delivery.GetAllItems()[0];
         if (target == null)
         {
@@ -34,7 +33,7 @@ internal static class MultiAccessChestClicks
             // target position before it is added.
             ItemDrop.ItemData placed = item.Clone();
             placed.m_gridPos = request.Target;
-            hotbar.GetAllItems().Add(placed);
+            inventory.GetAllItems().Add(placed);
             delivery.GetAllItems().Clear();
         }
         else if (NativeInventoryCodec.StackIdentity(target) == NativeInventoryCodec.StackIdentity(item))
@@ -45,14 +44,14 @@ internal static class MultiAccessChestClicks
             target.m_stack += amount; item.m_stack -= amount;
             if (item.m_stack == 0) delivery.GetAllItems().Clear();
         }
-        NativeInventoryCodec.Validate(hotbar); return true;
+        NativeInventoryCodec.Validate(inventory); return true;
     }
 
     /// <summary>
     /// Chest-to-player withdraws and player-to-chest deposits are sent to the storage authority.
     /// Returns false when nothing is submitted.
     /// </summary>
-    internal static bool Move(Container chest, Inventory source, ItemDrop.ItemData item, int amount, Action<ItemDrop.ItemData> afterWithdrawal = null, Identity? target = null)
+    internal static bool Move(Container chest, Inventory source, ItemDrop.ItemData item, int amount, Action<ItemDrop.ItemData> afterWithdrawal = null, Vector2i? target = null)
     {
         Player player = Player.m_localPlayer;
         if (player == null || item == null || amount < 1 || amount > item.m_stack || item.m_shared.m_questItem) return false;

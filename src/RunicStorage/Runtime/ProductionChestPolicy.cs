@@ -49,9 +49,9 @@ internal sealed class ProductionChestPolicy
             var readMethod = AccessTools.Method(storeType, "ReadWithLegacy");
             // The 30 extra metres reach stations just outside the sort radius whose linked chests
             // still lie inside it.
-            foreach (var tool in NetworkInventoryAccess.Nearby(center, radius + 30f))
+            foreach (var station in NetworkInventoryAccess.Nearby(center, radius + 30f))
             {
-                var prefab = ZNetScene.instance.GetPrefab(tool.GetPrefab());
+                var prefab = ZNetScene.instance.GetPrefab(station.GetPrefab());
                 // Only prefabs carrying one of these station components are asked for links; every
                 // other nearby object is skipped.
                 if (prefab == null || (!prefab.GetComponent<Fireplace>() && !prefab.GetComponent<Smelter>() && !prefab.GetComponent<CookingStation>() && !prefab.GetComponent<Fermenter>() && !prefab.GetComponent<CraftingStation>() && !prefab.GetComponent<Beehive>())) continue;
@@ -59,7 +59,7 @@ internal sealed class ProductionChestPolicy
                 // the chest.
                 for (var roleNumber = 1; roleNumber <= 4; roleNumber++)
                 {
-                    var args = new object?[] { tool, Enum.ToObject(roleType, roleNumber), null };
+                    var args = new object?[] { station, Enum.ToObject(roleType, roleNumber), null };
                     // Any status other than "Valid" aborts the whole read, so one unreadable
                     // station fails SmartSort rather than leaving its chests unclassified.
                     if (readMethod.Invoke(null, args)!.ToString() != "Valid") throw new InvalidOperationException("Production links could not be read for SmartSort.");

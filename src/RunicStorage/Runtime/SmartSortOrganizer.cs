@@ -80,7 +80,7 @@ namespace RunicStorage.Runtime
                         // preview.
                         if (preview.Length != 64 || count < 2 || count > 64) throw new InvalidOperationException("Invalid preview");
                         string[] labels = new string[count];
-                        for (int indx = 0; indx < count; indx++) { labels[indx] = payload.ReadString(); if (labels[indx].Length > 4096) throw new InvalidOperationException("Invalid preview label"); }
+                        for (int index = 0; index < count; index++) { labels[index] = payload.ReadString(); if (labels[index].Length > 4096) throw new InvalidOperationException("Invalid preview label"); }
                         // State is assigned only after the whole payload has been read, so a
                         // malformed reply never leaves a half-set preview.
                         OperationPacket.End(payload); authorityPreview = preview; authorityLabels = labels; _expires = Time.realtimeSinceStartup + 30f;

@@ -33,13 +33,13 @@ internal static class StoragePlayerProtection
         var data = player.m_customData;
         if (data != null)
         {
-            var quiverRows = TryRow(data, "runic.inventory.betterarchery.v1", out var qr);
-            // The quiver reservation covers two rows, qr and qr + 1.
-            if (quiverRows && (row == qr || row == qr + 1)) return true;
+            var quiverRows = TryRow(data, "runic.inventory.betterarchery.v1", out var quiverRow);
+            // The quiver reservation covers two rows, quiverRow and quiverRow + 1.
+            if (quiverRows && (row == quiverRow || row == quiverRow + 1)) return true;
             // When the backpack row equals the quiver row, it moves past both quiver rows, e.g.
             // both 5 reserves row 7.
             if (TryRow(data, "runic.inventory.extra-row.v1", out var backpack) &&
-                row == backpack + (quiverRows && qr == backpack ? 2 : 0))
+                row == backpack + (quiverRows && quiverRow == backpack ? 2 : 0))
                 return true;
         }
 

@@ -42,7 +42,7 @@ namespace RunicStorage.Runtime
             }
             // Fingerprint of the planned result. After removal the live inventory must equal it,
             // and RestoreKnown receives it too.
-            string beforeHash = ValheimContainerService.Fingerprint(shadow);
+            string plannedHash = ValheimContainerService.Fingerprint(shadow);
             // Changed(bool, bool) is looked up by reflection. If it is missing, the method aborts
             // before anything is removed.
             System.Reflection.MethodInfo changed = AccessTools.Method(typeof(Inventory), "Changed",
@@ -67,7 +67,7 @@ namespace RunicStorage.Runtime
                 changed.Invoke(inventory, new object[] { false, false });
                 // Listeners run by Changed may alter ownership or contents, and either case sends
                 // the deletion into the restore path.
-                if (!player.IsOwner() || ValheimContainerService.Fingerprint(inventory) != beforeHash)
+                if (!player.IsOwner() || ValheimContainerService.Fingerprint(inventory) != plannedHash)
                 {
                     throw new InvalidOperationException("Inventory changed during deletion.");
                 }
@@ -78,7 +78,7 @@ namespace RunicStorage.Runtime
                 inventory.m_onChanged = originalChanged;
                 try
                 {
-                    ValheimContainerService.RestoreKnown(inventory, before, beforeHash,
+                    ValheimContainerService.RestoreKnown(inventory, before, plannedHash,
                         delegate { return player == Player.m_localPlayer && player.IsOwner(); }, player, lease);
                     mutation?.Complete(RunicAutomation.MutationOutcome.RolledBack);
                 }
