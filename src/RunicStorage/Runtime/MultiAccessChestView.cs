@@ -80,7 +80,7 @@ internal static class MultiAccessChestView
     {
         // If support is lost while open (setting disabled, network down), the open window is
         // reopened natively; otherwise only the view state is dropped.
-        if (runicView!=null&&!Supported(runicView)){var oldView=runicView;if(Opened==oldView)OpenNative(oldView,Player.m_localPlayer);else CancelOpen();}
+        if (runicView!=null&&!Supported(runicView)){if(Opened==runicView)OpenNative(runicView,Player.m_localPlayer);else CancelOpen();}
     }
     /// <summary>
     /// Opens the chest with the native Interact; nativeOpening stops the Interact prefix from

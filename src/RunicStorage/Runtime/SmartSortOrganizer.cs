@@ -245,7 +245,6 @@ namespace RunicStorage.Runtime
                 string feasibilityError = RunicStorage.Engine.SmartSortFeasibility.RejectIfDestinationCannotAccommodatePossibleItems(
                     policy, items, RunicStorage.Engine.SmartSortCategories.For);
                 if (feasibilityError != null) throw new InvalidOperationException(feasibilityError);
-                Container captured = c;
                 SmartSortTransaction.PlanOrganize(SmartSortTransaction.CopyItems(live), 20000,
                     item => policy.RoutingScore(ChestGroupRuntime.Facts(item), live.GetAllItems().Any(
                         existing => ValheimContainerIdentity.ResourceId(existing) == ValheimContainerIdentity.ResourceId(item))),
@@ -277,7 +276,7 @@ namespace RunicStorage.Runtime
                         Live = c.GetInventory(),
                         Before = live,
                         Planned = planned[0],
-                        Authorized = () => Player.m_localPlayer == _actor && Accessible(captured) && ChestRuleStore.Raw(captured) == raw
+                        Authorized = () => Player.m_localPlayer == _actor && Accessible(c) && ChestRuleStore.Raw(c) == raw
                             && StorageInventoryPayloadComparison.MatchesLoaded(view.GetZDO().GetByteArray(ZDOVars.s_items, null), ValheimContainerService.SaveInventory(live).GetArray())
                     }
                 });
