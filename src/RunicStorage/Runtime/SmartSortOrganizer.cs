@@ -64,14 +64,14 @@ namespace RunicStorage.Runtime
             authorityWaiting = true;
             authorityPreviewRequestId = Guid.NewGuid().ToString("N");
             if (!InventoryOperationNetwork.Send(ZNet.instance.GetWorldUID().ToString(CultureInfo.InvariantCulture), authorityPreviewRequestId,
-                "storage.query.v2", request.Encode(), (status, reason, response) =>
+                StorageAuthorityCommands.QueryKind, request.Encode(), (status, reason, response) =>
                 {
                     // Every reset and every new request bumps authorityGeneration, so a reply to a
                     // cancelled or superseded query is dropped here and cannot revive a preview.
                     if (generation != authorityGeneration) return;
                     authorityPreviewRequestId = null;
                     authorityWaiting = false;
-                    if (status != 2) { Say("SmartSort: " + reason.Replace('-',' ')); return; }
+                    if (status != (int)OperationStatus.Committed) { Say("SmartSort: " + reason.Replace('-',' ')); return; }
                     try
                     {
                         ZPackage payload = new ZPackage(response); string preview = payload.ReadString(); int count = payload.ReadInt();
@@ -339,7 +339,7 @@ namespace RunicStorage.Runtime
                     string encodedLabel = rules.Encode();
                     ZDO zdo = ValheimContainerIdentity.NetworkView(item.Container).GetZDO();
                     // The same encoded rules go to both the rules key and AutoRulesKey.
-                    zdo.Set("RunicStorage.ChestRules.v1", encodedLabel);
+                    zdo.Set(ChestRuleStore.Key, encodedLabel);
                     zdo.Set(AutoRulesKey, encodedLabel);
                     ChestRuleStore.Attach(item.Container);
                     labeled++;

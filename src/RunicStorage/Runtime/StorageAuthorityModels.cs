@@ -33,7 +33,7 @@ static class StorageOperationClient
         }
         // The request is encoded inside the escrow callback so the escrow bytes are in place
         // before Encode runs.
-        bool accepted = RunicAutomation.Operations.CharacterOperationEscrow.Begin("storage.operation.v2", escrow => { request.Escrow = escrow; return request.Encode(); }, take, (ok, reason) =>
+        bool accepted = RunicAutomation.Operations.CharacterOperationEscrow.Begin(StorageAuthorityCommands.Kind, escrow => { request.Escrow = escrow; return request.Encode(); }, take, (ok, reason) =>
         {
             // The player may have left by the time the result arrives, so the message is skipped
             // in that case, but the callback still runs.
