@@ -5,7 +5,10 @@ using Xunit;
 
 namespace RunicStorage.Tests;
 
-/// <summary>Issue 5: the storage keys (jobs 11 to 18) through the example host, and the rules they rest on.</summary>
+/// <summary>
+/// The storage keys (quick stack, restock, sorting, store all, consolidate, search) through the
+/// example host, and the rules they rest on.
+/// </summary>
 public sealed class ActionTests : World
 {
     const string Items = "item Wood 50\nitem Stone 50\nitem Bread 10 Consumable \"Honey bread\"\nchest A 2 0 4 2\n";

@@ -5,7 +5,10 @@ using Xunit;
 
 namespace RunicStorage.Tests;
 
-/// <summary>Jobs 2 to 10 and 24: chests opened and used through the multi-access view, as the example runs them.</summary>
+/// <summary>
+/// Chests opened and used through the multi-access view, as the example runs them, and managed
+/// chests that only the authority writes.
+/// </summary>
 public sealed class MultiAccessTests : World
 {
     const string Setup = "item Wood 50\nitem Stone 30\nitem Flint 20\nitem Resin 10\nchest A 2 0 4 2\n";

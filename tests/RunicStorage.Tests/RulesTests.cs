@@ -4,7 +4,9 @@ using Xunit;
 
 namespace RunicStorage.Tests;
 
-/// <summary>Issue 6: chest rules (job 19), the read-only Inspect query (job 20), labels and item categories.</summary>
+/// <summary>
+/// Chest rules, the read-only Inspect query, labels and item categories.
+/// </summary>
 public sealed class RulesTests : World
 {
     [Fact]
