@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Reflection;
 
 namespace RunicAutomation.Operations;
 
@@ -14,8 +13,6 @@ namespace RunicAutomation.Operations;
 internal static class CharacterOperationEscrow
 {
     private static readonly Dictionary<string, Func<Player, byte[], Inventory, bool>> Processors = new();
-    private static readonly MethodInfo Changed = typeof(Inventory).GetMethod("Changed",
-        BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new[] { typeof(bool), typeof(bool) }, null);
     private static List<Tuple<ItemDrop.ItemData, Vector2i>> held;
 
     internal static bool Busy => held != null;
@@ -90,7 +87,7 @@ internal static class CharacterOperationEscrow
                 {
                     item.m_gridPos = cell;
                     carried.GetAllItems().Add(item);
-                    Changed?.Invoke(carried, new object[] { false, false });
+                    carried.Changed(false, false);
                 }
                 else carried.AddItem(item);
         }

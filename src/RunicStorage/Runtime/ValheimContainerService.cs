@@ -1,16 +1,11 @@
 using System;
 using System.Linq;
-using System.Reflection;
-using HarmonyLib;
 using RunicAutomation.Operations;
 
 namespace RunicStorage.Runtime;
 
 internal static class ValheimContainerService
 {
-    private static readonly MethodInfo Changed = AccessTools.Method(typeof(Inventory), "Changed",
-        new Type[] { typeof(bool), typeof(bool) });
-
     /// <summary>
     /// One line per stack (cell, count and metadata), sorted, so inventories holding the same
     /// stacks in the same cells compare equal whatever their list order, name or size.
@@ -56,7 +51,7 @@ internal static class ValheimContainerService
         live.m_onChanged = null;
         try { before.Restore(live); }
         finally { live.m_onChanged = changed; }
-        Changed.Invoke(live, new object[] { false, false });
+        live.Changed(false, false);
         before.Verify(live);
         if (!stillAuthorized()) throw new InvalidOperationException("Inventory authority changed during recovery.");
     }
